@@ -1,0 +1,71 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+public class BandejaTestes
+{
+    [Fact]
+    public void T1_InicioComIconeMenuEServidorInacessivel()
+    {
+        Ajuda.NovaPasta();
+        File.WriteAllText(Ajuda.CONFIG, "{\"mode\":\"terminal\",\"serverIp\":\"127.0.0.9\",\"apiLocalPort\":3999}");
+        var bandeja = new TrayContext();
+        var icone = Ajuda.Icone(bandeja);
+        Assert.True(icone.Visible);
+        Assert.Equal(new[] { "Abrir status da impressão...", "Imprimir página de teste", "", "Configurações (IP do servidor)...",
+            "Abrir log do agente", "Reiniciar serviço de impressão", "", "Sair" },
+            icone.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(delegate(ToolStripItem i) { return i.Text; }));
+        Ajuda.Esperar(delegate { return icone.Text.Contains("inacessível"); });
+        Assert.Equal("Sollavik Print — servidor inacessível (http://127.0.0.9:3999)", icone.Text);
+        Assert.Equal(Color.Firebrick.ToArgb(), Ajuda.Cor(bandeja).ToArgb());
+        bandeja.ExitThread();
+    }
+
+    [Fact]
+    public void T8_MarcaDaRevendaNosTitulosEPapelDeParede()
+    {
+        var pasta = Ajuda.NovaPasta();
+        var meu = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Application.ExecutablePath)), "images", "Wallpaper.png");
+        var daRevenda = Path.Combine(pasta, "revenda.png");
+        File.WriteAllText(daRevenda, "png");
+        var nome = "Impressão Revenda Exemplo de Nome Muito Longo Mesmo";
+        File.WriteAllText(Ajuda.MARCA, "{\"print\":\"  " + nome + "  \",\"papelDeParede\":\"" + daRevenda + "\"}");
+        var desktop = Registry.CurrentUser.CreateSubKey(@"Control Panel\Desktop");
+        desktop.SetValue("WallPaper", meu);
+
+        var bandeja = new TrayContext();
+        Assert.Equal("SPI_SETDESKWALLPAPER " + daRevenda + "\n", Ajuda.Registro());
+        Ajuda.Clicar(bandeja, "Abrir status da impressão...");
+        var status = Application.OpenForms.OfType<StatusForm>().Single();
+        Assert.Equal(nome.Substring(0, 46) + " — Gerenciador de Impressão", status.Text);
+        Ajuda.Esperar(delegate { return Ajuda.Icone(bandeja).Text.StartsWith(nome.Substring(0, 46) + " — servidor"); });
+        bandeja.ExitThread();
+        status.Dispose();
+
+        // revenda sem papel de parede próprio: o do app é removido, outro do usuário fica
+        Ajuda.NovaPasta();
+        File.WriteAllText(Ajuda.MARCA, "{\"print\":\"Revenda\"}");
+        desktop.SetValue("WallPaper", daRevenda);
+        MarcaTray.ConferirPapelDeParede();
+        desktop.SetValue("WallPaper", meu);
+        MarcaTray.ConferirPapelDeParede();
+        Assert.Equal("SPI_SETDESKWALLPAPER \n", Ajuda.Registro());
+    }
+
+    [Fact]
+    public void T9_SairRemoveOIconeEEncerra()
+    {
+        Ajuda.NovaPasta();
+        var bandeja = new TrayContext();
+        var timer = new Timer();
+        timer.Interval = 200;
+        timer.Tick += delegate { timer.Stop(); Ajuda.Clicar(bandeja, "Sair"); };
+        timer.Start();
+        Application.Run(bandeja);
+        Assert.False(Ajuda.Icone(bandeja).Visible);
+    }
+}
