@@ -83,4 +83,79 @@ static class Ajuda
     {
         Icone(bandeja).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(delegate(ToolStripItem i) { return i.Text == item; }).PerformClick();
     }
+
+    // Repete a atualização que o timer de 10 s da bandeja faz, até aplicá-la.
+    public static void Atualizar(TrayContext bandeja)
+    {
+        bandeja.GetType().GetMethod("Atualizar", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bandeja, null);
+        Esperar(delegate { return !Campo<bool>(bandeja, "_busy"); });
+    }
+
+    // Textos dos balões que a bandeja mostrou (esperando o primeiro, se pedido); fecha-os.
+    public static string[] Baloes(bool esperar = false)
+    {
+        Func<Form[]> abertos = delegate
+        {
+            return Application.OpenForms.Cast<Form>().Where(delegate(Form f) { return f.GetType().Name == "BalloonWindow"; }).ToArray();
+        };
+        if (esperar)
+        {
+            Esperar(delegate { return abertos().Length > 0; });
+        }
+        var baloes = abertos();
+        foreach (var b in baloes)
+        {
+            b.Close();
+        }
+        return baloes.Select(delegate(Form f) { return f.Text; }).ToArray();
+    }
+}
+
+// O servidor ERP substituto (stubs/erp/servidor.py) numa porta livre, com o
+// config.json da bandeja apontando para ele.
+public class ServidorErp : IDisposable
+{
+    public readonly string Dados = Path.GetTempFileName();
+    private readonly int _porta;
+    private readonly Process _processo;
+
+    public ServidorErp()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        _porta = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        Gravar("{\"terminais\":[]}");
+        _processo = Process.Start(new ProcessStartInfo("python3",
+            "\"" + Path.Combine(Ajuda.Raiz, "stubs", "erp", "servidor.py") + "\" --porta " + _porta + " \"" + Dados + "\"") { UseShellExecute = false });
+        Ajuda.Esperar(delegate
+        {
+            try
+            {
+                new WebClient().DownloadString("http://127.0.0.1:" + _porta + "/api/configuracoes/impressoras/spooler/diagnostico/x");
+                return true;
+            }
+            catch (WebException)
+            {
+                return false;
+            }
+        });
+    }
+
+    public void Gravar(string json)
+    {
+        File.WriteAllText(Dados, json);
+    }
+
+    // Pasta nova para a bandeja, com o config.json deste servidor.
+    public void Configurar()
+    {
+        Ajuda.NovaPasta();
+        File.WriteAllText(Ajuda.CONFIG, "{\"mode\":\"server\",\"apiLocalPort\":" + _porta + "}");
+    }
+
+    public void Dispose()
+    {
+        _processo.Kill();
+    }
 }

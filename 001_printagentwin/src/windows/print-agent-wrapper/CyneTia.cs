@@ -536,7 +536,7 @@ class TrayContext : ApplicationContext
                 icone = ToolTipIcon.Error;
             }
 
-            _icon.ShowBalloonTip(5000, MarcaTray.Print + " — teste de impressão", msg, icone);
+            _sync.BeginInvoke(new MethodInvoker(delegate { _icon.ShowBalloonTip(5000, MarcaTray.Print + " — teste de impressão", msg, icone); }));
         });
     }
 
