@@ -21,6 +21,7 @@ static class Ajuda
     public const string MARCA = @"C:\ProgramData\Sollavik ERP\marca-windows\marca-atual.json";
 
     public static readonly string Raiz = AcharRaiz();
+    private static readonly string Temporarias = Limpar(Path.Combine(Path.GetTempPath(), "sollavik-testes"));
 
     private static string AcharRaiz()
     {
@@ -32,12 +33,27 @@ static class Ajuda
         return d;
     }
 
+    private static string Limpar(string pasta)
+    {
+        if (Directory.Exists(pasta))
+        {
+            Directory.Delete(pasta, true);
+        }
+        return pasta;
+    }
+
+    public static string Temporaria()
+    {
+        var pasta = Path.Combine(Temporarias, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(pasta);
+        return pasta;
+    }
+
     // Pasta nova como diretório atual: no Mono os arquivos C:\ProgramData\...
     // da bandeja são nomes de arquivo dessa pasta.
     public static string NovaPasta()
     {
-        var pasta = Path.Combine(Path.GetTempPath(), "bandeja-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(pasta);
+        var pasta = Temporaria();
         Directory.SetCurrentDirectory(pasta);
         typeof(MarcaTray).GetField("_lidoEm", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
         File.WriteAllText(Environment.GetEnvironmentVariable("STUBS_LOG"), "");
@@ -84,6 +100,43 @@ static class Ajuda
         Icone(bandeja).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(delegate(ToolStripItem i) { return i.Text == item; }).PerformClick();
     }
 
+    public static void Botao(Form janela, string texto)
+    {
+        janela.Controls.OfType<Button>().Single(delegate(Button b) { return b.Text == texto; }).PerformClick();
+    }
+
+    // Roda a ação enquanto responde, em ordem, às janelas modais que ela abrir:
+    // cada passo age sobre a janela do topo quando ela muda; uma janela a mais,
+    // ou parada por 20 s, é cancelada. Devolve quantas janelas foram respondidas.
+    public static int Responder(Action acao, params Action<Form>[] passos)
+    {
+        var feitos = 0;
+        Form ultima = null;
+        var limite = DateTime.UtcNow.AddSeconds(20);
+        var timer = new System.Windows.Forms.Timer();
+        timer.Interval = 100;
+        timer.Tick += delegate
+        {
+            var topo = Application.OpenForms.Cast<Form>().LastOrDefault(delegate(Form f)
+            {
+                return f is ConfigForm || f.GetType().Name == "MessageBoxForm";
+            });
+            if (topo == null || topo == ultima && DateTime.UtcNow < limite)
+            {
+                return;
+            }
+            var passo = topo != ultima && feitos < passos.Length ? passos[feitos] : delegate(Form f) { f.DialogResult = DialogResult.Cancel; };
+            ultima = topo;
+            limite = DateTime.UtcNow.AddSeconds(20);
+            feitos++;
+            topo.BeginInvoke(new MethodInvoker(delegate { passo(topo); }));
+        };
+        timer.Start();
+        acao();
+        timer.Dispose();
+        return feitos;
+    }
+
     // Repete a atualização que o timer de 10 s da bandeja faz, até aplicá-la.
     public static void Atualizar(TrayContext bandeja)
     {
@@ -115,7 +168,7 @@ static class Ajuda
 // config.json da bandeja apontando para ele.
 public class ServidorErp : IDisposable
 {
-    public readonly string Dados = Path.GetTempFileName();
+    public readonly string Dados = Path.Combine(Ajuda.Temporaria(), "dados.json");
     private readonly int _porta;
     private readonly Process _processo;
 

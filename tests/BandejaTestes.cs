@@ -69,4 +69,62 @@ public class BandejaTestes
         Application.Run(bandeja);
         Assert.False(Ajuda.Icone(bandeja).Visible);
     }
+
+    [Fact]
+    public void T5_ConfiguracoesRecusamIpVazioEPortaInvalidaEGravamOEndereco()
+    {
+        Ajuda.NovaPasta();
+        var config = "{\"mode\":\"terminal\",\"serverIp\":\"127.0.0.9\",\"apiLocalPort\":3999,\"banco\":\"erp\"}";
+        File.WriteAllText(Ajuda.CONFIG, config);
+        var bandeja = new TrayContext();
+        string aposRecusas = null;
+        Action<Form> ok = delegate(Form f) { f.DialogResult = DialogResult.OK; };
+        Assert.Equal(6, Ajuda.Responder(delegate { Ajuda.Clicar(bandeja, "Configurações (IP do servidor)..."); },
+            delegate(Form f) { Ajuda.Campo<TextBox>(f, "_txtIp").Text = " "; Ajuda.Botao(f, "Salvar"); }, ok,
+            delegate(Form f) { Ajuda.Campo<TextBox>(f, "_txtIp").Text = " 127.0.0.8 "; Ajuda.Campo<TextBox>(f, "_txtPorta").Text = "70000"; Ajuda.Botao(f, "Salvar"); }, ok,
+            delegate(Form f)
+            {
+                aposRecusas = File.ReadAllText(Ajuda.CONFIG);
+                Ajuda.Campo<TextBox>(f, "_txtPorta").Text = "4000";
+                Ajuda.Botao(f, "Salvar");
+            },
+            delegate(Form f) { f.DialogResult = DialogResult.No; }));
+        Assert.Equal(config, aposRecusas);
+        Assert.Equal("{\"mode\":\"terminal\",\"serverIp\":\"127.0.0.8\",\"apiLocalPort\":4000,\"banco\":\"erp\"}", File.ReadAllText(Ajuda.CONFIG));
+        Ajuda.Atualizar(bandeja);
+        Assert.Equal("Sollavik Print — servidor inacessível (http://127.0.0.8:4000)", Ajuda.Icone(bandeja).Text);
+        Assert.Equal("", Ajuda.Registro());
+        bandeja.ExitThread();
+    }
+
+    [Fact]
+    public void T6_AbreOLogMaisNovoDoAgente()
+    {
+        Ajuda.NovaPasta();
+        var bandeja = new TrayContext();
+        Assert.Equal(1, Ajuda.Responder(delegate { Ajuda.Clicar(bandeja, "Abrir log do agente"); },
+            delegate(Form f) { f.DialogResult = DialogResult.OK; }));
+        var logs = @"C:\ProgramData\Sollavik\logs";
+        Directory.CreateDirectory(logs);
+        foreach (var nome in new[] { "print-agent-2026-12-09.log", "print-agent-2026-12-10.log", "print-agent-2026-12-08.log", "print-agent-2026-12-11.txt" })
+        {
+            File.WriteAllText(Path.Combine(logs, nome), nome);
+        }
+        Assert.Equal("", Ajuda.Registro());
+        Assert.Equal(0, Ajuda.Responder(delegate { Ajuda.Clicar(bandeja, "Abrir log do agente"); }));
+        Ajuda.Esperar(delegate { return Ajuda.Registro() != ""; });
+        Assert.Equal("notepad.exe " + Path.Combine(logs, "print-agent-2026-12-10.log") + "\n", Ajuda.Registro());
+        bandeja.ExitThread();
+    }
+
+    [Fact]
+    public void T7_ReiniciaOServicoPeloCmd()
+    {
+        Ajuda.NovaPasta();
+        var bandeja = new TrayContext();
+        Assert.Equal(0, Ajuda.Responder(delegate { Ajuda.Clicar(bandeja, "Reiniciar serviço de impressão"); }));
+        Ajuda.Esperar(delegate { return Ajuda.Registro().Contains("start"); });
+        Assert.Equal("net stop ElriTiaAgent\nnet start ElriTiaAgent\n", Ajuda.Registro());
+        bandeja.ExitThread();
+    }
 }

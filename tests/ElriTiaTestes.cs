@@ -7,7 +7,7 @@ using Xunit;
 // E1: ElriTia.exe rodado como o usuário o roda, contra o spooler substituto.
 public class ElriTiaTestes
 {
-    private readonly string _spool = Path.Combine(Path.GetTempPath(), "spool-" + Guid.NewGuid().ToString("N"));
+    private readonly string _spool = Ajuda.Temporaria();
     private string _saida, _erros;
 
     private string Impressora(string nome, string tipos)
