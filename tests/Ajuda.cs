@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -50,7 +49,8 @@ static class Ajuda
     }
 
     // Pasta nova como diretório atual: no Mono os arquivos C:\ProgramData\...
-    // da bandeja são nomes de arquivo dessa pasta.
+    // da bandeja são nomes de arquivo dessa pasta. A marca é relida (a bandeja
+    // a guarda por 60 s) e o registro dos substitutos começa vazio.
     public static string NovaPasta()
     {
         var pasta = Temporaria();
