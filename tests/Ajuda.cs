@@ -141,6 +141,12 @@ static class Ajuda
     public static void Atualizar(TrayContext bandeja)
     {
         bandeja.GetType().GetMethod("Atualizar", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bandeja, null);
+        EsperarAtualizacao(bandeja);
+    }
+
+    // Espera a atualização em curso (a da partida, ou outra) ser aplicada.
+    public static void EsperarAtualizacao(TrayContext bandeja)
+    {
         Esperar(delegate { return !Campo<bool>(bandeja, "_busy"); });
     }
 

@@ -42,7 +42,7 @@ public class BandejaTestes
         Ajuda.Clicar(bandeja, "Abrir status da impressão...");
         var status = Application.OpenForms.OfType<StatusForm>().Single();
         Assert.Equal(nome.Substring(0, 46) + " — Gerenciador de Impressão", status.Text);
-        Ajuda.Esperar(delegate { return !Ajuda.Campo<bool>(bandeja, "_busy"); });
+        Ajuda.EsperarAtualizacao(bandeja);
         Assert.StartsWith(nome.Substring(0, 46) + " — ", Ajuda.Icone(bandeja).Text);
         bandeja.ExitThread();
         status.Dispose();

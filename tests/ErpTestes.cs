@@ -39,7 +39,7 @@ public class ErpTestes : IClassFixture<ServidorErp>
         _erp.Configurar();
         var bandeja = new TrayContext();
         mac = Ajuda.Campo<string>(bandeja, "_mac");
-        Ajuda.Esperar(delegate { return !Ajuda.Campo<bool>(bandeja, "_busy"); });
+        Ajuda.EsperarAtualizacao(bandeja);
         return bandeja;
     }
 

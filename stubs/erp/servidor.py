@@ -67,8 +67,9 @@ class Pedido(BaseHTTPRequestHandler):
                 status, corpo = 200, diagnostico(dados, unquote(mac))
             elif metodo == "POST" and acao == "teste":
                 status, corpo = teste(dados, unquote(mac))
-                with open(self.server.arquivo, "w", encoding="utf-8") as f:
-                    json.dump(dados, f, ensure_ascii=False, indent=2)
+                if status == 200:
+                    with open(self.server.arquivo, "w", encoding="utf-8") as f:
+                        json.dump(dados, f, ensure_ascii=False, indent=2)
             else:
                 status, corpo = 404, {"erro": "Rota não encontrada: " + self.path}
         saida = json.dumps(corpo, ensure_ascii=False).encode("utf-8")
