@@ -333,7 +333,7 @@ class TrayContext : ApplicationContext
             if (pontuacao > melhorPontuacao)
             {
                 melhorPontuacao = pontuacao;
-                System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < bytes.Length; i++)
                 {
                     if (i > 0) sb.Append(':');
