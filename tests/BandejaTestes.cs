@@ -9,7 +9,7 @@ using Xunit;
 public class BandejaTestes
 {
     [Fact]
-    public void T1_InicioComIconeMenuEServidorInacessivel()
+    public void InicioComIconeMenuEServidorInacessivel()
     {
         Ajuda.NovaPasta();
         File.WriteAllText(Ajuda.CONFIG, "{\"mode\":\"terminal\",\"serverIp\":\"127.0.0.9\",\"apiLocalPort\":3999}");
@@ -26,7 +26,7 @@ public class BandejaTestes
     }
 
     [Fact]
-    public void T8_MarcaDaRevendaNosTitulosEPapelDeParede()
+    public void MarcaDaRevendaNosTitulosEPapelDeParede()
     {
         var pasta = Ajuda.NovaPasta();
         var meu = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Application.ExecutablePath)), "images", "Wallpaper.png");
@@ -58,7 +58,7 @@ public class BandejaTestes
     }
 
     [Fact]
-    public void T9_SairRemoveOIconeEEncerra()
+    public void SairRemoveOIconeEEncerra()
     {
         Ajuda.NovaPasta();
         var bandeja = new TrayContext();
@@ -71,7 +71,7 @@ public class BandejaTestes
     }
 
     [Fact]
-    public void T5_ConfiguracoesRecusamIpVazioEPortaInvalidaEGravamOEndereco()
+    public void ConfiguracoesRecusamIpVazioEPortaInvalidaEGravamOEndereco()
     {
         Ajuda.NovaPasta();
         var config = "{\"mode\":\"terminal\",\"serverIp\":\"127.0.0.9\",\"apiLocalPort\":3999,\"banco\":\"erp\"}";
@@ -98,7 +98,7 @@ public class BandejaTestes
     }
 
     [Fact]
-    public void T6_AbreOLogMaisNovoDoAgente()
+    public void AbreOLogMaisNovoDoAgente()
     {
         Ajuda.NovaPasta();
         var bandeja = new TrayContext();
@@ -118,7 +118,7 @@ public class BandejaTestes
     }
 
     [Fact]
-    public void T7_ReiniciaOServicoPeloCmd()
+    public void ReiniciaOServicoPeloCmd()
     {
         Ajuda.NovaPasta();
         var bandeja = new TrayContext();

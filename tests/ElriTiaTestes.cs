@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// E1: ElriTia.exe rodado como o usuário o roda, contra o spooler substituto.
+// ElriTia.exe rodado como o usuário o roda, contra o spooler substituto.
 public class ElriTiaTestes
 {
     private readonly string _spool = Ajuda.Temporaria();
@@ -39,7 +39,7 @@ public class ElriTiaTestes
     }
 
     [Fact]
-    public void E1_ImprimeOsBytesSemAlteracao()
+    public void ImprimeOsBytesSemAlteracao()
     {
         var pasta = Impressora("EPSON TM-T20", null);
         var recibo = Path.Combine(_spool, "recibo.bin");
@@ -55,7 +55,7 @@ public class ElriTiaTestes
     }
 
     [Fact]
-    public void E1_TipoDeDadosRecusadoPassaAoProximo()
+    public void TipoDeDadosRecusadoPassaAoProximo()
     {
         var recibo = Path.Combine(Impressora("FF", "TEXT\nRAW [FF auto]\n"), "..", "recibo.bin");
         File.WriteAllText(recibo, "x");
@@ -73,7 +73,7 @@ public class ElriTiaTestes
     }
 
     [Fact]
-    public void E1_Erros()
+    public void ImpressoraDesconhecidaArquivoFaltandoEUso()
     {
         var recibo = Path.Combine(Impressora("EPSON TM-T20", null), "..", "recibo.bin");
         File.WriteAllText(recibo, "x");

@@ -5,7 +5,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
-// T2, T3 e T4 contra o servidor ERP substituto.
+// Estado, janela de status e página de teste contra o servidor ERP substituto.
 public class ErpTestes : IClassFixture<ServidorErp>
 {
     private readonly ServidorErp _erp;
@@ -44,7 +44,7 @@ public class ErpTestes : IClassFixture<ServidorErp>
     }
 
     [Fact]
-    public void T2_EstadoDoTerminalEBalaoQuandoAsFalhasSobem()
+    public void EstadoDoTerminalEBalaoQuandoAsFalhasSobem()
     {
         string mac;
         var bandeja = Bandeja(out mac);
@@ -70,7 +70,7 @@ public class ErpTestes : IClassFixture<ServidorErp>
     }
 
     [Fact]
-    public void T3_JanelaDeStatus()
+    public void JanelaDeStatus()
     {
         string mac;
         var bandeja = Bandeja(out mac);
@@ -108,7 +108,7 @@ public class ErpTestes : IClassFixture<ServidorErp>
     }
 
     [Fact]
-    public void T4_PaginaDeTesteEnfileiraUmJobPorImpressoraAtiva()
+    public void PaginaDeTesteEnfileiraUmJobPorImpressoraAtiva()
     {
         string mac;
         var bandeja = Bandeja(out mac);
